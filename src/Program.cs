@@ -161,9 +161,7 @@ namespace FlowKitSetup1Click
 
         static void CreateShortcut(string shortcutPath, string targetPath, string workingDir, string description)
         {
-            Type t = Type.GetTypeFromProgID("WScript.Shell");
-            if (t == null) return;
-            dynamic shell = Activator.CreateInstance(t);
+            dynamic shell = Microsoft.VisualBasic.Interaction.CreateObject("WScript.Shell");
             dynamic sc = shell.CreateShortcut(shortcutPath);
             sc.TargetPath = targetPath;
             sc.WorkingDirectory = workingDir;

@@ -123,7 +123,6 @@ namespace FlowKitSetup1Click.Tests
         [Fact]
         public void SilentInstall_ThatFails_ExitsWithCode1AndSetupError()
         {
-            Directory.CreateDirectory(_root);
             File.WriteAllText(Dir, "a file, not a folder");
 
             var r = Run("--silent --no-launch" + DirArg);

@@ -64,6 +64,7 @@ namespace FlowKitSetup1Click
         // Callback progress(percent, message) + cài đặt dữ liệu riêng biệt, bảo lưu Key/Transaction cũ
         public static void RunInstall(string targetDir, bool enableAutoStart, bool launchAfter, Action<int, string> onProgress)
         {
+            targetDir = Path.GetFullPath(targetDir);
             Action<int, string> report = (pct, msg) =>
             {
                 if (onProgress != null) onProgress(pct, msg);
@@ -144,6 +145,14 @@ namespace FlowKitSetup1Click
                 {
                     if (run != null)
                         run.SetValue("FlowKitEnterpriseOS", "\"" + exePath + "\" --minimized");
+                }
+            }
+            else
+            {
+                using (var run = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Run", true))
+                {
+                    if (run != null)
+                        run.DeleteValue("FlowKitEnterpriseOS", false);
                 }
             }
 

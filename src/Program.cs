@@ -110,9 +110,9 @@ namespace FlowKitSetup1Click
 
                         string relPath = entry.FullName.Replace('/', Path.DirectorySeparatorChar);
                         string outPath = Path.Combine(targetDir, relPath);
-                        string extLower = relPath.ToLowerInvariant();
+                        string relPathLower = relPath.ToLowerInvariant();
                         // Giải nén thông minh: KHÔNG ghi đè CƠ SỞ DỮ LIỆU (*.db), KHÓA CƠ SỞ (*.pem)
-                        if ((extLower.EndsWith(".db") || extLower.EndsWith(".pem")) && File.Exists(outPath)) continue;
+                        if ((relPathLower.EndsWith(".db") || relPathLower.EndsWith(".pem")) && File.Exists(outPath)) continue;
 
                         Directory.CreateDirectory(Path.GetDirectoryName(outPath));
                         entry.ExtractToFile(outPath, true);

@@ -76,8 +76,7 @@ namespace FlowKitSetup1Click
                 try
                 {
                     string running = Path.GetFullPath(Path.Combine(targetDir, Program.ExeName));
-                    string pm = p.MainModule.FileName;
-                    if (string.Equals(pm, running, StringComparison.OrdinalIgnoreCase))
+                    if (string.Equals(p.MainModule.FileName, running, StringComparison.OrdinalIgnoreCase))
                     {
                         p.Kill();
                         p.WaitForExit(3000);

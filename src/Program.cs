@@ -75,7 +75,7 @@ namespace FlowKitSetup1Click
             {
                 try
                 {
-                    string running = Path.GetFullPath(Path.Combine(targetDir, Program.ExeName));
+                    string running = Path.Combine(targetDir, Program.ExeName);
                     if (string.Equals(p.MainModule.FileName, running, StringComparison.OrdinalIgnoreCase))
                     {
                         p.Kill();
